@@ -62,13 +62,11 @@ namespace MMutliThread
                 if (count <= 0)
                     return;
 
+                System.Threading.Interlocked.Add(ref currentProcessThread, count);
                 for (int i = 0; i < count; i++)
                 {
                     System.Threading.Thread th = new System.Threading.Thread(ExcuteTask);
                     th.Start();
-                    // Count is raised after Start, so a worker that finds an empty queue at once
-                    // can drive the count to zero and raise the end event early.
-                    System.Threading.Interlocked.Increment(ref currentProcessThread);
                 }
             }
         }
