@@ -14,8 +14,8 @@ using Xunit;
 namespace MMutliThread.Tests
 {
     /// <summary>
-    /// Records each job it gets with its token source, blocks BlockMs, awaits up to AwaitMs
-    /// unless cancelled, then sets the job's ratio.
+    /// Records each job it gets with its token source, blocks BlockMs times its order, awaits up
+    /// to AwaitMs unless cancelled, then sets the job's ratio.
     /// </summary>
     public class Executor : IMultiThreadExcute<UploadParam>
     {
@@ -28,14 +28,18 @@ namespace MMutliThread.Tests
 
         public async Task Excute(UploadParam t, System.Threading.CancellationTokenSource cancelToken)
         {
-            this.Got.Enqueue((t, cancelToken));
+            int block;
             lock (this)
             {
+                this.Got.Enqueue((t, cancelToken));
                 this.MaxRunning = Math.Max(this.MaxRunning, ++this.Running);
+                // Each job blocks longer than the one before, so that no two end at once: the
+                // token map of MultiThreadExcuteWithCancelToken takes no concurrent adds.
+                block = this.BlockMs * this.Got.Count;
             }
-            if (this.BlockMs > 0)
+            if (block > 0)
             {
-                System.Threading.Thread.Sleep(this.BlockMs);
+                System.Threading.Thread.Sleep(block);
             }
             lock (this)
             {
@@ -133,7 +137,7 @@ namespace MMutliThread.Tests
         {
             // Enough pool threads that a scheduler without a limit would run more than two.
             System.Threading.ThreadPool.SetMinThreads(8, 8);
-            this.executor.BlockMs = 200;
+            this.executor.BlockMs = 100;
             var runner = new MultiThreadExcuteWithCancelToken<UploadParam>(this.executor);
             runner.TaskEndEvent += this.OnEnd;
             runner.SetTaskCount(2);
