@@ -29,7 +29,7 @@ namespace Example
         }
 
         /// <summary>
-        /// Never throws: the runners call it from async void methods.
+        /// Prints why a file could not be copied, and leaves its ratio below 1.
         /// </summary>
         public async Task Excute(FileParam t, System.Threading.CancellationTokenSource cancelToken)
         {

@@ -111,22 +111,32 @@ namespace MMutliThread
                     System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
                     lock (lockObj)
                     {
-                        // The token stays in the map after the run, so CancelTask on a finished
-                        // job still cancels its source.
-                        if (!this.cancelTokens.ContainsKey(t))
-                        {
-                            this.cancelTokens.Add(t, cts);
-                        }
+                        // A job queued again gets the token of its latest run.
+                        this.cancelTokens[t] = cts;
                     }
 
                     var runStatus = new RunStatus();
                     t.Status.SetExcuteStatus(runStatus);
                     t.Status.Begin();
 
-                    await multiThreadExcute.Excute(t, cts);
+                    try
+                    {
+                        await multiThreadExcute.Excute(t, cts);
+                    }
+                    catch (Exception)
+                    {
+                        t.Status.SetExcuteStatus(new FailStatus());
+                    }
+                    lock (lockObj)
+                    {
+                        // Drops the token once its run ended, unless a later run replaced it.
+                        if (this.cancelTokens.TryGetValue(t, out var last) && last == cts)
+                        {
+                            this.cancelTokens.Remove(t);
+                        }
+                    }
 
-
-                    // A job that did not reach a ratio of exactly 1 is marked failed, then
+                    // A job that threw or did not reach a ratio of exactly 1 is marked failed, then
                     // complete.
                     if (t.Status.GetExcuteStatus() is FailStatus || t.UploadRatio != 1)
                     {

@@ -51,23 +51,34 @@ namespace MMutliThread
                 this.tParams.Enqueue(t);
             }
             System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
-            // The lambda is async, so StartNew completes at the job's first await, not when the
-            // job finishes.
-            await this.taskFactory.StartNew(new Action(async () => await ExcuteTask(t, cts)), cts.Token);
-            // The token is registered only after the task is started, so a cancel right after
-            // enqueue may find no token.
-            if (!cancelTokens.ContainsKey(t))
+            // The token is registered before the job starts, so a cancel right after enqueue
+            // finds it; a job queued again gets the token of its latest run.
+            lock (this.cancelTokens)
             {
-                this.cancelTokens.Add(t, cts);
+                this.cancelTokens[t] = cts;
             }
+            // The job runs on the thread pool while its scheduler slot waits for it, so at most
+            // the set number of jobs run at once.
+            await this.taskFactory.StartNew(new Action(() => Task.Run(() => ExcuteTask(t, cts)).Wait()));
         }
 
         private async Task ExcuteTask(T t, System.Threading.CancellationTokenSource cts)
         {
-            await multiThreadExcute.Excute(t, cts);
+            try
+            {
+                await multiThreadExcute.Excute(t, cts);
+            }
+            catch (Exception)
+            {
+                t.Status.SetExcuteStatus(new FailStatus());
+                t.Status.Begin();
+            }
 
             var completeStatus = new CompleteStatus();
-            t.Status.SetExcuteStatus(completeStatus);
+            lock (this.cancelTokens)
+            {
+                t.Status.SetExcuteStatus(completeStatus);
+            }
             t.Status.Begin();
             // The end event fires when no queued job is incomplete; jobs are never removed from
             // the queue, so it counts all jobs ever added.
@@ -87,17 +98,21 @@ namespace MMutliThread
         /// <param name="t"></param>
         public void CancelTask(T t)
         {
-            if (this.cancelTokens.Keys.FirstOrDefault(x => x.Status.Id == t.Status.Id) != null)
+            lock (this.cancelTokens)
             {
-                this.cancelTokens[t].Cancel();
-            }
+                if (this.cancelTokens.Keys.FirstOrDefault(x => x.Status.Id == t.Status.Id) != null)
+                {
+                    this.cancelTokens[t].Cancel();
+                }
 
-            // Any job ever queued is marked as cancelling, even if it has already finished.
-            if (tParams.FirstOrDefault(x => x.Status.Id == t.Status.Id) != null)
-            {
-                CancelingStatus notBeginUpload = new CancelingStatus();
-                t.Status.SetExcuteStatus(notBeginUpload);
-                t.Status.Begin();
+                // A queued job is marked as cancelling unless it has finished; the lock keeps it
+                // from finishing in between.
+                if (tParams.FirstOrDefault(x => x.Status.Id == t.Status.Id) != null && !t.Status.IsComplate)
+                {
+                    CancelingStatus notBeginUpload = new CancelingStatus();
+                    t.Status.SetExcuteStatus(notBeginUpload);
+                    t.Status.Begin();
+                }
             }
         }
 

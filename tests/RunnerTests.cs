@@ -14,42 +14,38 @@ using Xunit;
 namespace MMutliThread.Tests
 {
     /// <summary>
-    /// Records each job it gets with its token source, blocks BlockMs times its order, awaits up
-    /// to AwaitMs unless cancelled, then sets the job's ratio.
+    /// Records each job it gets with its token source, awaits up to AwaitMs unless cancelled, then
+    /// sets the job's ratio; throws for the job Throws.
     /// </summary>
     public class Executor : IMultiThreadExcute<UploadParam>
     {
         public double Ratio = 1;
-        public int BlockMs;
         public int AwaitMs;
+        public UploadParam Throws;
         public int Running;
         public int MaxRunning;
         public ConcurrentQueue<(UploadParam Job, System.Threading.CancellationTokenSource Token)> Got = new ConcurrentQueue<(UploadParam, System.Threading.CancellationTokenSource)>();
 
         public async Task Excute(UploadParam t, System.Threading.CancellationTokenSource cancelToken)
         {
-            int block;
             lock (this)
             {
                 this.Got.Enqueue((t, cancelToken));
                 this.MaxRunning = Math.Max(this.MaxRunning, ++this.Running);
-                // Each job blocks longer than the one before, so that no two end at once: the
-                // token map of MultiThreadExcuteWithCancelToken takes no concurrent adds.
-                block = this.BlockMs * this.Got.Count;
-            }
-            if (block > 0)
-            {
-                System.Threading.Thread.Sleep(block);
-            }
-            lock (this)
-            {
-                this.Running--;
             }
             if (this.AwaitMs > 0)
             {
                 await Task.WhenAny(Task.Delay(this.AwaitMs, cancelToken.Token));
             }
+            lock (this)
+            {
+                this.Running--;
+            }
             t.UploadRatio = this.Ratio;
+            if (t == this.Throws)
+            {
+                throw new InvalidOperationException();
+            }
         }
     }
 
@@ -114,6 +110,14 @@ namespace MMutliThread.Tests
             Assert.True(this.ended.Wait(5000));
             Assert.DoesNotContain(this.executor.Got, g => g.Job == this.jobs[1]);
             Assert.Equal(new[] { "CancelingStatus", "CancelStatus", "CompleteStatus" }, Statuses(console, this.jobs[1]));
+
+            // A finished job queued again: CancelTask cancels the token of the new run.
+            this.executor.AwaitMs = 10000;
+            runner.TaskExcute(this.jobs[0]);
+            runner.SetTaskCount(1);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => this.executor.Got.Count == 5, 5000));
+            runner.CancelTask(this.jobs[0]);
+            Assert.True(this.executor.Got.Last().Token.IsCancellationRequested);
         }
 
         [Fact]
@@ -133,11 +137,26 @@ namespace MMutliThread.Tests
         }
 
         [Fact]
+        public void CustomLimitedTask_JobThrows_IsMarkedFailedAndEnds()
+        {
+            StringWriter console = this.CaptureConsole();
+            this.executor.Throws = this.jobs[0];
+            var runner = new CustomLimitedTask<UploadParam>(this.executor);
+            runner.TaskEndEvent += this.OnEnd;
+            runner.TaskExcute(this.jobs[0]);
+            runner.SetTaskCount(1);
+
+            Assert.True(this.ended.Wait(5000));
+            Assert.Equal(new[] { "RunStatus", "FailStatus", "CompleteStatus" }, Statuses(console, this.jobs[0]));
+        }
+
+        [Fact]
         public void MultiThreadExcuteWithCancelToken_RunsEveryJobAtMostTwoAtOnce()
         {
             // Enough pool threads that a scheduler without a limit would run more than two.
             System.Threading.ThreadPool.SetMinThreads(8, 8);
-            this.executor.BlockMs = 100;
+            this.executor.AwaitMs = 100;
+            this.executor.Throws = this.jobs[2];
             var runner = new MultiThreadExcuteWithCancelToken<UploadParam>(this.executor);
             runner.TaskEndEvent += this.OnEnd;
             runner.SetTaskCount(2);
@@ -150,22 +169,24 @@ namespace MMutliThread.Tests
         }
 
         [Fact]
-        public void MultiThreadExcuteWithCancelToken_CancelRunningJob_CancelsItsToken()
+        public void MultiThreadExcuteWithCancelToken_CancelRightAfterQueueing_CancelsItsToken()
         {
             this.executor.AwaitMs = 10000;
             var runner = new MultiThreadExcuteWithCancelToken<UploadParam>(this.executor);
+            runner.TaskEndEvent += this.OnEnd;
             runner.SetTaskCount(2);
             runner.TaskExcute(this.jobs[0]);
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => !this.executor.Got.IsEmpty, 5000));
+            runner.CancelTask(this.jobs[0]);
 
-            // The runner registers the token only after the job has started: try until it has.
-            var token = this.executor.Got.Single().Token;
-            for (int i = 0; i < 250 && !token.IsCancellationRequested; i++)
-            {
-                System.Threading.Thread.Sleep(20);
-                runner.CancelTask(this.jobs[0]);
-            }
-            Assert.True(token.IsCancellationRequested);
+            Assert.True(this.ended.Wait(5000));
+            Assert.True(this.executor.Got.Single().Token.IsCancellationRequested);
+
+            // Cancelling a finished job leaves it complete, so the end of the next job is raised.
+            this.ended.Reset();
+            this.executor.AwaitMs = 0;
+            runner.CancelTask(this.jobs[0]);
+            runner.TaskExcute(this.jobs[1]);
+            Assert.True(this.ended.Wait(5000));
         }
     }
 }
