@@ -176,8 +176,8 @@ namespace MMutliThread
 
                 // Matched by status Id, but the entry is then indexed by t itself, which must be
                 // the same key object.
-                var canceltoken = this.cancelTokens.Keys.FirstOrDefault(x => x.Status.Id == t.Status.Id);
-                if (canceltoken != null)
+                var job = this.cancelTokens.Keys.FirstOrDefault(x => x.Status.Id == t.Status.Id);
+                if (job != null)
                 {
                     this.cancelTokens[t].Cancel();
                     this.cancelTokens.Remove(t);

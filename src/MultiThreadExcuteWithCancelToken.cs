@@ -109,8 +109,8 @@ namespace MMutliThread
                 // from finishing in between.
                 if (tParams.FirstOrDefault(x => x.Status.Id == t.Status.Id) != null && !t.Status.IsComplate)
                 {
-                    CancelingStatus notBeginUpload = new CancelingStatus();
-                    t.Status.SetExcuteStatus(notBeginUpload);
+                    CancelingStatus cancelingStatus = new CancelingStatus();
+                    t.Status.SetExcuteStatus(cancelingStatus);
                     t.Status.Begin();
                 }
             }
