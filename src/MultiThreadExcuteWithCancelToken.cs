@@ -59,7 +59,7 @@ namespace MMutliThread
             }
             // The job runs on the thread pool while its scheduler slot waits for it, so at most
             // the set number of jobs run at once.
-            await this.taskFactory.StartNew(new Action(() => Task.Run(() => ExcuteTask(t, cts)).Wait()));
+            await this.taskFactory.StartNew(() => Task.Run(() => ExcuteTask(t, cts)).Wait());
         }
 
         private async Task ExcuteTask(T t, System.Threading.CancellationTokenSource cts)
